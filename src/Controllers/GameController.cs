@@ -1,8 +1,8 @@
-using F4P4StoryLib.Trees;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using StorySyncServer.Extensions;
+using Microsoft.EntityFrameworkCore;
 using StorySyncServer.Managers;
+using StorySyncServer.Managers.Security;
 using StorySyncServer.Managers.Storage;
 
 namespace StorySyncServer.Controllers
@@ -25,12 +25,29 @@ namespace StorySyncServer.Controllers
 
         private readonly IFileStorageManager _storage;
 
+        private readonly TokenIssuer _tokenIssuer;
+
         #endregion
 
-        public GameController(AppDbContext db, GameClientManager gcm, IFileStorageManager storage)
+        public GameController(AppDbContext db, GameClientManager gcm, IFileStorageManager storage, TokenIssuer tokenIssuer)
         {
             _GameClientManager = gcm;
             _DbContext = db;
+            _tokenIssuer = tokenIssuer;
+        }
+
+        /// <summary>
+        /// Takes a game client token made by CreateGameClientToken (JSON string body). While it is
+        /// stored and not expired, a new game client is registered and a bearer token whose
+        /// NameIdentifier is the client's GUID is returned.
+        /// </summary>
+        [AllowAnonymous]
+        [HttpPost("SignIn")]
+        public async Task<IActionResult> SignIn([FromBody] string gameClientToken)
+        {
+            if (!await _DbContext.GameClientTokens.AnyAsync(x => x.Token == gameClientToken && x.ExpiryTime > DateTime.UtcNow))
+                return Unauthorized();
+            return Ok(_tokenIssuer.Issue(_GameClientManager.RegisterClient()));
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using StorySyncServer.Extensions;
 using StorySyncServer.Managers;
 using StorySyncServer.Managers.Storage;
 
@@ -15,7 +14,7 @@ namespace StorySyncServer.Controllers
         protected readonly AppDbContext _dbContext;
         protected readonly IFileStorageManager _storage;
 
-        public UserController(IFileStorageManager fileStorage, AppDbContext dbContext, ILogger logger)
+        public UserController(IFileStorageManager fileStorage, AppDbContext dbContext, ILogger<UserController> logger)
         {
             _dbContext = dbContext;
             _logger = logger;

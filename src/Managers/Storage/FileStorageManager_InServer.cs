@@ -368,11 +368,11 @@ namespace StorySyncServer.Managers.Storage
         public async Task<bool> OptimizeImageFileAsync(string uuid, ImageSize targetSize, bool isTemporary = true)
         {
             if (!IsRegularThumbnailSize(targetSize, 2048)) throw new InvalidOperationException("A regular image size where both weight and height are 2^n is required");
-            if (!await CheckExistsAsync(uuid)) throw new FileNotFoundException("The requested file does not exist.");
 
-            // The existence check above always looks at the asset path, even when isTemporary
-            // selects the temp file.
+            // The existence check looks at the file about to be optimized: the temp file when
+            // isTemporary selects it, else the asset.
             string filePath = isTemporary? GetTempPath(uuid) : GetAssetPath(uuid);
+            if (!File.Exists(filePath)) throw new FileNotFoundException("The requested file does not exist.");
             bool result = false;
             await Task.Run(async () =>
             {

@@ -1,0 +1,71 @@
+using System.Net.Http.Headers;
+using F4P4SignalIRLib.Entities;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using StorySyncServer.Managers;
+using StorySyncServer.Managers.Security;
+
+namespace StorySyncServer.Tests
+{
+    /// <summary>
+    /// The real Program on a database file and storage folder of its own.
+    /// </summary>
+    public class ServerFixture : WebApplicationFactory<Program>
+    {
+        public string Folder { get; } = Directory.CreateTempSubdirectory("storysync-tests").FullName;
+
+        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+        {
+            builder.UseSetting("ConnectionStrings:Default", $"Data Source={Path.Join(Folder, "test.db")}");
+            builder.UseSetting("InServerStorage:RootFolder", Path.Join(Folder, "Storage"));
+        }
+
+        public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+        /// <summary>What the sign-in stand-in does: a user row, and a token for its id.</summary>
+        public (int Id, string Token) SignIn(string name)
+        {
+            using var scope = Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            var user = new UserEntity { Username = name + Guid.NewGuid().ToString("N")[..6] };
+            db.Users.Add(user);
+            db.SaveChanges();
+            return (user.UserId, Get<TokenIssuer>().Issue(user.UserId.ToString()));
+        }
+
+        public HttpClient Http(string? token = null)
+        {
+            var client = CreateClient();
+            if (token != null)
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return client;
+        }
+
+        public async Task<HubConnection> Connect(string hub, string? token)
+        {
+            var connection = new HubConnectionBuilder()
+                .WithUrl(new Uri(Server.BaseAddress, hub), options =>
+                {
+                    options.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                    options.Transports = HttpTransportType.LongPolling;
+                    options.AccessTokenProvider = () => Task.FromResult(token);
+                })
+                .Build();
+            await connection.StartAsync();
+            return connection;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+}
