@@ -112,6 +112,7 @@ namespace StorySyncServer.Hubs
 
                     ProjectDto projectDto = await GetProjectDtoFromDb(entity.RequestProjectID);
                     projectDto.MyRole = ProjectUserToAdd.Role;
+                    projectDto.JoinedDate = ProjectUserToAdd.JoinedDate;
                     await ((ISignalIRProjectClient)Clients.Client(ConKey)).JoinedProject(projectDto);
 
                     await JoinUserToProjectGroup(ProjectUserToAdd.UserId, entity.RequestProjectID);

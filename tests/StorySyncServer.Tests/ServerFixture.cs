@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using F4P4SignalIRLib.Entities;
+using F4P4SignalIRLib.Models.DTO;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -55,6 +56,42 @@ namespace StorySyncServer.Tests
                 .Build();
             await connection.StartAsync();
             return connection;
+        }
+
+        /// <summary>The arguments of the next call of a client method.</summary>
+        public static Task<object?[]> Next(HubConnection connection, string method, params Type[] types)
+        {
+            var received = new TaskCompletionSource<object?[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+            IDisposable? subscription = null;
+            subscription = connection.On(method, types, (args, _) =>
+            {
+                received.TrySetResult(args);
+                subscription?.Dispose();
+                return Task.CompletedTask;
+            }, received);
+            return received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        /// <summary>Waits up to five seconds for what the server does after a call has returned.</summary>
+        public static async Task<bool> Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++)
+                await Task.Delay(100);
+            return condition();
+        }
+
+        /// <summary>A signed-in user's connection to ClientHub.</summary>
+        public async Task<(int Id, HubConnection Hub)> User(string name)
+        {
+            var (id, token) = SignIn(name);
+            return (id, await Connect("/hubs/client", token));
+        }
+
+        public static async Task<ProjectDto> CreateProject(HubConnection owner, string name)
+        {
+            var joined = Next(owner, "JoinedProject", typeof(ProjectDto));
+            await owner.InvokeAsync("CreateProject", name, "about " + name);
+            return (ProjectDto)(await joined)[0]!;
         }
 
         protected override void Dispose(bool disposing)
