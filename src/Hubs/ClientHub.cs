@@ -825,7 +825,7 @@ namespace StorySyncServer.Hubs
             };
         }
 
-        public ReleaseDto CreateDtoFromEntity(ReleaseEntity entity)
+        public static ReleaseDto CreateDtoFromEntity(ReleaseEntity entity)
         {
             return new ReleaseDto()
             {
@@ -843,7 +843,7 @@ namespace StorySyncServer.Hubs
             var role = await EnsureHasPermissionAsync(projectID, ProjectRole.Viewer, _dbContext);
             return await _dbContext.ProjectReleases
                 .Where(x => x.ProjectID == projectID)
-                .Select(x => this.CreateDtoFromEntity(x))
+                .Select(x => CreateDtoFromEntity(x))
                 .ToListAsync();
         }
 
