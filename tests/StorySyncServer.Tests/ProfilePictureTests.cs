@@ -9,8 +9,6 @@ namespace StorySyncServer.Tests
     [Collection("Server")]
     public class ProfilePictureTests(ServerFixture server)
     {
-        public static byte[] Png(int width, int height) => (NetVips.Image.Black(width, height, bands: 3) + 90).WriteToBuffer(".png");
-
         private static Task<HttpResponseMessage> Upload(HttpClient http, byte[] body)
             => http.PostAsync("/User/SetProfilePicture", new ByteArrayContent(body));
 
@@ -30,12 +28,12 @@ namespace StorySyncServer.Tests
             var (id, token) = server.SignIn("avatar");
             var http = server.Http(token);
 
-            (await Upload(http, Png(2048, 1536))).EnsureSuccessStatusCode();
+            (await Upload(http, ServerFixture.Png(2048, 1536))).EnsureSuccessStatusCode();
             var (bytes, image) = await StoredAvatar(id);
             Assert.Equal("WEBP", System.Text.Encoding.ASCII.GetString(bytes, 8, 4));
             Assert.Equal((1024, 768), (image.Width, image.Height));
 
-            (await Upload(http, Png(300, 200))).EnsureSuccessStatusCode();
+            (await Upload(http, ServerFixture.Png(300, 200))).EnsureSuccessStatusCode();
             (_, image) = await StoredAvatar(id);
             Assert.Equal((300, 200), (image.Width, image.Height));
         }
@@ -48,7 +46,7 @@ namespace StorySyncServer.Tests
             Assert.Contains("Invalid image file.", await notImage.Content.ReadAsStringAsync());
 
             var unknown = server.Http(server.Get<TokenIssuer>().Issue("987654"));
-            Assert.Equal(HttpStatusCode.NotFound, (await Upload(unknown, Png(20, 20))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Upload(unknown, ServerFixture.Png(20, 20))).StatusCode);
         }
     }
 }

@@ -23,6 +23,8 @@ namespace StorySyncServer.Tests
             builder.UseSetting("InServerStorage:RootFolder", Path.Join(Folder, "Storage"));
         }
 
+        public static byte[] Png(int width, int height) => (NetVips.Image.Black(width, height, bands: 3) + 90).WriteToBuffer(".png");
+
         public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
         /// <summary>What the sign-in stand-in does: a user row, and a token for its id.</summary>

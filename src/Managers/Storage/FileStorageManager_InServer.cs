@@ -103,9 +103,10 @@ namespace StorySyncServer.Managers.Storage
         }
         public async Task<Stream> AsStreamForWrite(string uuid)
         {
-            // The asset folder has to exist before File.OpenWrite, or opening the file fails.
+            // The asset folder has to exist before the file is opened, or opening the file fails.
+            // FileMode.Create truncates an existing asset, as the interface promises.
             await Create(uuid);
-            return File.OpenWrite(GetAssetPath(uuid));
+            return File.Open(GetAssetPath(uuid), FileMode.Create, FileAccess.ReadWrite);
         }
         public async Task<Stream> OpenTemporaryWrite(string uuid)
         {
