@@ -26,12 +26,7 @@ namespace StorySyncServer.Tests
         {
             var (_, owner) = await server.User("owner");
             var project = await ServerFixture.CreateProject(owner, name);
-            var (viewerId, viewer) = await server.User("viewer");
-            var mine = ServerFixture.Next(viewer, "MyJoinRequestUpdated", typeof(MembershipRequestDto));
-            await viewer.InvokeAsync("RequestToJoinProject", new MembershipRequestDto { ProjectID = project.ProjectId, RequesterUserID = viewerId, RequestedRole = ProjectRole.Viewer });
-            var joined = ServerFixture.Next(viewer, "JoinedProject", typeof(ProjectDto));
-            await owner.InvokeAsync("ApproveJoinRequest", ((MembershipRequestDto)(await mine)[0]!).RequestID);
-            await joined;
+            var (_, viewer) = await server.Member(owner, project.ProjectId, ProjectRole.Viewer);
             return (owner, viewer, project.ProjectId);
         }
 

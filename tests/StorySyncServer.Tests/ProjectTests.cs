@@ -12,24 +12,6 @@ namespace StorySyncServer.Tests
         private static async Task Refused(Task call, string message)
             => Assert.Contains(message, (await Assert.ThrowsAsync<HubException>(() => call)).Message);
 
-        private static async Task<MembershipRequestDto> Request(HubConnection requester, int requesterId, int projectId, ProjectRole role)
-        {
-            var mine = ServerFixture.Next(requester, "MyJoinRequestUpdated", typeof(MembershipRequestDto));
-            await requester.InvokeAsync("RequestToJoinProject", new MembershipRequestDto { ProjectID = projectId, RequesterUserID = requesterId, RequestedRole = role, RequestDescription = "let me in" });
-            return (MembershipRequestDto)(await mine)[0]!;
-        }
-
-        /// <summary>A new user who joined the project with this role through a request the owner approved.</summary>
-        private async Task<(int Id, HubConnection Hub)> Member(HubConnection owner, int projectId, ProjectRole role)
-        {
-            var member = await server.User("member");
-            var request = await Request(member.Hub, member.Id, projectId, role);
-            var joined = ServerFixture.Next(member.Hub, "JoinedProject", typeof(ProjectDto));
-            await owner.InvokeAsync("ApproveJoinRequest", request.RequestID);
-            await joined;
-            return member;
-        }
-
         [Fact]
         public async Task ConnectingJoinsTheUsersProjectGroupsAndAnonymousIsRefused()
         {
@@ -67,7 +49,7 @@ namespace StorySyncServer.Tests
         {
             var (ownerId, owner) = await server.User("owner");
             var project = await ServerFixture.CreateProject(owner, "read");
-            var (viewerId, viewer) = await Member(owner, project.ProjectId, ProjectRole.Viewer);
+            var (viewerId, viewer) = await server.Member(owner, project.ProjectId, ProjectRole.Viewer);
 
             var all = await viewer.InvokeAsync<List<ProjectDto>>("GetAllProjects");
             Assert.Equal(ProjectRole.Viewer, Assert.Single(all).MyRole);
@@ -90,7 +72,7 @@ namespace StorySyncServer.Tests
         {
             var (_, owner) = await server.User("owner");
             var project = await ServerFixture.CreateProject(owner, "update");
-            var (_, viewer) = await Member(owner, project.ProjectId, ProjectRole.Viewer);
+            var (_, viewer) = await server.Member(owner, project.ProjectId, ProjectRole.Viewer);
 
             var update = ServerFixture.Next(viewer, "ReceiveProjectUpdates", typeof(ProjectDto));
             await owner.InvokeAsync("UpdateProject", project.ProjectId, "updated", "described");
@@ -108,10 +90,10 @@ namespace StorySyncServer.Tests
             var (requesterId, requester) = await server.User("requester");
 
             var groupSees = ServerFixture.Next(owner, "ReceiveOrUpdateProjectJoinRequest", typeof(MembershipRequestDto));
-            var request = await Request(requester, requesterId, project.ProjectId, ProjectRole.Editor);
+            var request = await ServerFixture.Request(requester, requesterId, project.ProjectId, ProjectRole.Editor);
             Assert.Equal(ProjectMembershipRequestStatus.Pending, ((MembershipRequestDto)(await groupSees)[0]!).Status);
-            await Refused(Request(requester, requesterId, project.ProjectId, ProjectRole.Viewer), "another request");
-            await Refused(Request(requester, requesterId, project.ProjectId, ProjectRole.Owner), "not allowed");
+            await Refused(ServerFixture.Request(requester, requesterId, project.ProjectId, ProjectRole.Viewer), "another request");
+            await Refused(ServerFixture.Request(requester, requesterId, project.ProjectId, ProjectRole.Owner), "not allowed");
 
             var approved = ServerFixture.Next(requester, "MyJoinRequestUpdated", typeof(MembershipRequestDto));
             var newUser = ServerFixture.Next(owner, "ReceiveNewUserJoinedProject", typeof(int), typeof(ProjectUserDto));
@@ -129,7 +111,7 @@ namespace StorySyncServer.Tests
             await broadcast;
 
             var (rejectedId, rejected) = await server.User("rejected");
-            var second = await Request(rejected, rejectedId, project.ProjectId, ProjectRole.Viewer);
+            var second = await ServerFixture.Request(rejected, rejectedId, project.ProjectId, ProjectRole.Viewer);
             var rejection = ServerFixture.Next(rejected, "MyJoinRequestUpdated", typeof(MembershipRequestDto));
             await owner.InvokeAsync("RejectJoinRequest", second.RequestID, "full");
             var rejectedDto = (MembershipRequestDto)(await rejection)[0]!;
@@ -142,11 +124,11 @@ namespace StorySyncServer.Tests
         {
             var (_, owner) = await server.User("owner");
             var project = await ServerFixture.CreateProject(owner, "roles");
-            var (_, admin) = await Member(owner, project.ProjectId, ProjectRole.Admin);
-            var (editorId, editor) = await Member(owner, project.ProjectId, ProjectRole.Editor);
+            var (_, admin) = await server.Member(owner, project.ProjectId, ProjectRole.Admin);
+            var (editorId, editor) = await server.Member(owner, project.ProjectId, ProjectRole.Editor);
 
             var (wantsAdminId, wantsAdmin) = await server.User("wantsadmin");
-            var request = await Request(wantsAdmin, wantsAdminId, project.ProjectId, ProjectRole.Admin);
+            var request = await ServerFixture.Request(wantsAdmin, wantsAdminId, project.ProjectId, ProjectRole.Admin);
             await Assert.ThrowsAsync<HubException>(() => admin.InvokeAsync("ApproveJoinRequest", request.RequestID));
             await Assert.ThrowsAsync<HubException>(() => admin.InvokeAsync("RejectJoinRequest", request.RequestID, "no"));
 

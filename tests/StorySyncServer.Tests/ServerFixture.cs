@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using F4P4SignalIRLib;
 using F4P4SignalIRLib.Entities;
 using F4P4SignalIRLib.Models.DTO;
 using Microsoft.AspNetCore.Http.Connections;
@@ -94,6 +95,24 @@ namespace StorySyncServer.Tests
             var joined = Next(owner, "JoinedProject", typeof(ProjectDto));
             await owner.InvokeAsync("CreateProject", name, "about " + name);
             return (ProjectDto)(await joined)[0]!;
+        }
+
+        public static async Task<MembershipRequestDto> Request(HubConnection requester, int requesterId, int projectId, ProjectRole role)
+        {
+            var mine = ServerFixture.Next(requester, "MyJoinRequestUpdated", typeof(MembershipRequestDto));
+            await requester.InvokeAsync("RequestToJoinProject", new MembershipRequestDto { ProjectID = projectId, RequesterUserID = requesterId, RequestedRole = role, RequestDescription = "let me in" });
+            return (MembershipRequestDto)(await mine)[0]!;
+        }
+
+        /// <summary>A new user who joined the project with this role through a request the owner approved.</summary>
+        public async Task<(int Id, HubConnection Hub)> Member(HubConnection owner, int projectId, ProjectRole role)
+        {
+            var member = await User("member");
+            var request = await Request(member.Hub, member.Id, projectId, role);
+            var joined = ServerFixture.Next(member.Hub, "JoinedProject", typeof(ProjectDto));
+            await owner.InvokeAsync("ApproveJoinRequest", request.RequestID);
+            await joined;
+            return member;
         }
 
         protected override void Dispose(bool disposing)
