@@ -12,7 +12,7 @@ using StorySyncServer.Managers.Storage;
 
 namespace StorySyncServer.Tests
 {
-    /// <summary>ClientHub: story assets, game client tokens and releases (jobs 12 to 15).</summary>
+    /// <summary>ClientHub: story assets, game client tokens and releases.</summary>
     [Collection("Server")]
     public class AssetTests(ServerFixture server)
     {

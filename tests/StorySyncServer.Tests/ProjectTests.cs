@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 
 namespace StorySyncServer.Tests
 {
-    /// <summary>ClientHub: projects, membership and profile (jobs 5 to 11).</summary>
+    /// <summary>ClientHub: projects, membership and profile.</summary>
     [Collection("Server")]
     public class ProjectTests(ServerFixture server)
     {

@@ -2,7 +2,7 @@ using StorySyncServer.Managers.Storage;
 
 namespace StorySyncServer.Tests
 {
-    /// <summary>IFileStorageManager as the program registers it (jobs 16 to 18).</summary>
+    /// <summary>IFileStorageManager as the program registers it.</summary>
     [Collection("Server")]
     public class StorageTests(ServerFixture server)
     {
