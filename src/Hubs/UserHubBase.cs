@@ -27,7 +27,7 @@ namespace StorySyncServer.Hubs
                 // SignalR creates a new hub instance for each invocation, so this cache lasts one
                 // call only. A missing claim yields -1, and a non-numeric claim value makes
                 // int.Parse throw a FormatException.
-                _userIdCache = int.Parse(Context.User!.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "-1");
+                _userIdCache = int.Parse(Context.User!.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "-1");
             }
 
             // fallback for unauthenticated users
