@@ -43,7 +43,7 @@ namespace StorySyncServer.Hubs
             parentPath = parentPath.Replace("\\", "/");
 
             var parentExists = await _dbContext.StoryAssets
-                .AnyAsync(x => x.ProjectId == projectID && x.LogicalPath == parentPath && x.Type.HasFlag(F4P4StoryLib.StoryLibExternal.Asset.StoryAssetType.Collection));
+                .AnyAsync(x => x.ProjectId == projectID && x.LogicalPath == parentPath && x.Type.HasFlag(StoryAssetType.Collection));
 
             if (!parentExists)
                 throw new HubException("The specified path does not exist.");
@@ -156,7 +156,7 @@ namespace StorySyncServer.Hubs
                     {
                         LogicalPath = "/",
                         LogicalParentPath = "",
-                        Type = F4P4StoryLib.StoryLibExternal.Asset.StoryAssetType.Collection
+                        Type = StoryAssetType.Collection
                     }
                 }
             };
