@@ -58,8 +58,7 @@ namespace StorySyncServer.Hubs
             await _dbContext.StoryAssets.AddAsync(storyAssetEntity);
             await _dbContext.SaveChangesAsync();
 
-            ISignalIRClient currgroup = Clients.Groups(projectID.ToString());
-            await ((ISignalIRStoryAssetClient)currgroup).StoryAssetAdded(await GetProjectUserDto(projectID, base.GetUserID()), projectID, GetAssetInfoDtoFromEntity(storyAssetEntity));
+            await Clients.Groups(projectID.ToString()).StoryAssetAdded(await GetProjectUserDto(projectID, base.GetUserID()), projectID, GetAssetInfoDtoFromEntity(storyAssetEntity));
 
             return storyAssetEntity.Id;
         }
@@ -100,20 +99,20 @@ namespace StorySyncServer.Hubs
             await _dbContext.SaveChangesAsync();
 
             ISignalIRClient currgroup = Clients.Groups(entity.RequestProjectID.ToString());
-            await ((ISignalIRProjectClient)currgroup).ReceiveOrUpdateProjectJoinRequest(UpdatedDto);
-            await ((ISignalIRProjectClient)currgroup).ReceiveNewUserJoinedProject(entity.RequestProjectID, GetDtoFromProjectUser(ProjectUserToAdd));
+            await currgroup.ReceiveOrUpdateProjectJoinRequest(UpdatedDto);
+            await currgroup.ReceiveNewUserJoinedProject(entity.RequestProjectID, GetDtoFromProjectUser(ProjectUserToAdd));
 
             if (_connectionMapper.MainDictionary.TryGetValue(entity.RequestedByUserID, out var Values))
             {
                 string? ConKey = Values.FirstOrDefault();
                 if (ConKey is not null)
                 {
-                    await ((ISignalIRProjectClient)Clients.Client(ConKey)).MyJoinRequestUpdated(UpdatedDto);
+                    await Clients.Client(ConKey).MyJoinRequestUpdated(UpdatedDto);
 
                     ProjectDto projectDto = await GetProjectDtoFromDb(entity.RequestProjectID);
                     projectDto.MyRole = ProjectUserToAdd.Role;
                     projectDto.JoinedDate = ProjectUserToAdd.JoinedDate;
-                    await ((ISignalIRProjectClient)Clients.Client(ConKey)).JoinedProject(projectDto);
+                    await Clients.Client(ConKey).JoinedProject(projectDto);
 
                     await JoinUserToProjectGroup(ProjectUserToAdd.UserId, entity.RequestProjectID);
                 }
@@ -195,7 +194,7 @@ namespace StorySyncServer.Hubs
                 throw new InvalidOperationException("Project not found or you do not have permission to view it.");
 
             await JoinProjectGroup(ProjectInfo.ProjectId);
-            await ((ISignalIRProjectClient)Clients.Caller).JoinedProject(ProjectInfo);
+            await Clients.Caller.JoinedProject(ProjectInfo);
         }
 
         public Task DeleteProject(int projectID)
@@ -249,10 +248,9 @@ namespace StorySyncServer.Hubs
 
             await _dbContext.SaveChangesAsync();
 
-            ISignalIRClient currgroup = Clients.Groups(projectID.ToString());
             if (asset.LogicalPath.EndsWith('/'))
                 asset.LogicalPath = asset.LogicalPath[..^1];
-            await ((ISignalIRStoryAssetClient)currgroup).StoryAssetDeleted(await GetProjectUserDto(projectID, base.GetUserID()), projectID, GetAssetInfoDtoFromEntity(asset));
+            await Clients.Groups(projectID.ToString()).StoryAssetDeleted(await GetProjectUserDto(projectID, base.GetUserID()), projectID, GetAssetInfoDtoFromEntity(asset));
         }
 
         public Task<IStoryAction> GetActionByID(int projectID, int actionId)
@@ -523,8 +521,8 @@ namespace StorySyncServer.Hubs
                 RequesterUser = RequesterUserInfo
             };
 
-            await ((ISignalIRProjectClient)Clients.Caller).MyJoinRequestUpdated(req);
-            await ((ISignalIRProjectClient)Clients.Group(request.ProjectID.ToString())).ReceiveOrUpdateProjectJoinRequest(req);
+            await Clients.Caller.MyJoinRequestUpdated(req);
+            await Clients.Group(request.ProjectID.ToString()).ReceiveOrUpdateProjectJoinRequest(req);
         }
 
         public async Task JoinProjectGroup(int projectID)
@@ -560,14 +558,13 @@ namespace StorySyncServer.Hubs
                 StatusMessage = entity.StatusMessage
             };
 
-            ISignalIRClient currgroup = Clients.Groups(entity.RequestProjectID.ToString());
-            await ((ISignalIRProjectClient)currgroup).ReceiveOrUpdateProjectJoinRequest(UpdatedDto);
+            await Clients.Groups(entity.RequestProjectID.ToString()).ReceiveOrUpdateProjectJoinRequest(UpdatedDto);
 
             if (_connectionMapper.MainDictionary.TryGetValue(entity.RequestedByUserID, out var Values))
             {
                 string? ConKey = Values.FirstOrDefault();
                 if (ConKey is not null)
-                    await ((ISignalIRProjectClient)Clients.Client(ConKey)).MyJoinRequestUpdated(UpdatedDto);
+                    await Clients.Client(ConKey).MyJoinRequestUpdated(UpdatedDto);
             }
         }
 
@@ -728,8 +725,7 @@ namespace StorySyncServer.Hubs
             await _dbContext.GameClientTokens.AddAsync(newEntity);
             await _dbContext.SaveChangesAsync();
 
-            ISignalIRClient currgroup = Clients.Groups(projectID.ToString());
-            await ((ISignalIRProjectClient)currgroup).GameClientTokenCreated(projectID, CreateDtoFromEntity(newEntity));
+            await Clients.Groups(projectID.ToString()).GameClientTokenCreated(projectID, CreateDtoFromEntity(newEntity));
         }
 
         public async Task CreateRelease(int projectID, CreateReleaseRequestDto request)
@@ -754,10 +750,8 @@ namespace StorySyncServer.Hubs
             await _dbContext.ProjectReleases.AddAsync(newEntity);
             await _dbContext.SaveChangesAsync();
 
-            ISignalIRClient currgroup = Clients.Caller;
-            int Pid = projectID;
             ReleaseDto releaseInfo = await CreateReleaseDtoAsync(projectID, newEntity.Id);
-            await ((ISignalIRProjectClient)currgroup).ProjectReleaseAddedOrUpdated(Pid, releaseInfo);
+            await Clients.Caller.ProjectReleaseAddedOrUpdated(projectID, releaseInfo);
         }
 
         public async Task<IList<AssetInformationDto>> GetAssetsInPathFilterBy(int projectID, string RootPath, string Query)
@@ -795,8 +789,7 @@ namespace StorySyncServer.Hubs
 
             await _dbContext.SaveChangesAsync();
 
-            ISignalIRClient currgroup = Clients.Groups(projectID.ToString());
-            await ((ISignalIRProjectClient)currgroup).ReceiveProjectUpdates(new ProjectDto()
+            await Clients.Groups(projectID.ToString()).ReceiveProjectUpdates(new ProjectDto()
             {
                 ProjectId = projectID,
                 ProjectName = Project.Name,
@@ -853,8 +846,7 @@ namespace StorySyncServer.Hubs
 
             await _dbContext.GameClientTokens.Where(x => x.ProjectId == projectID && x.Token == token).ExecuteDeleteAsync();
 
-            ISignalIRClient currgroup = Clients.Groups(projectID.ToString());
-            await ((ISignalIRProjectClient)currgroup).GameClientTokenRemoved(projectID, token);
+            await Clients.Groups(projectID.ToString()).GameClientTokenRemoved(projectID, token);
         }
 
         public async Task DeleteRelease(int projectID, int releaseID)
@@ -863,8 +855,7 @@ namespace StorySyncServer.Hubs
 
             await _dbContext.ProjectReleases.Where(x => x.ProjectID == projectID && x.Id == releaseID).ExecuteDeleteAsync();
 
-            ISignalIRClient currgroup = Clients.Groups(projectID.ToString());
-            await ((ISignalIRProjectClient)currgroup).ReleaseRemoved(projectID, releaseID);
+            await Clients.Groups(projectID.ToString()).ReleaseRemoved(projectID, releaseID);
         }
 
         #endregion
