@@ -135,7 +135,7 @@ namespace StorySyncServer.Hubs
             if (exists)
                 throw new InvalidOperationException("A project with this name already exists for the user.");
 
-            ProjectEntity P = new ProjectEntity
+            ProjectEntity newProject = new ProjectEntity
             {
                 Name = projectName,
                 CreatedDate = dateTimeUtc,
@@ -159,11 +159,11 @@ namespace StorySyncServer.Hubs
                     }
                 }
             };
-            await _dbContext.Projects.AddAsync(P);
+            await _dbContext.Projects.AddAsync(newProject);
             await _dbContext.SaveChangesAsync();
 
             ProjectDto? ProjectInfo = await _dbContext.Projects
-                .Where(p => p.ProjectId == P.ProjectId)
+                .Where(p => p.ProjectId == newProject.ProjectId)
                 .Include(p => p.ProjectUsers)
                     .ThenInclude(pu => pu.User)
                 .Select(p => new ProjectDto
