@@ -393,12 +393,12 @@ namespace StorySyncServer.Managers.Storage
                         thumb.Dispose();
 
                         ms.Position = 0;
-                        using (FileStream stream2 = File.Open(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                        using (FileStream stream = File.Open(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
-                            await ms.CopyToAsync(stream2);
-                            await stream2.FlushAsync();
+                            await ms.CopyToAsync(stream);
+                            await stream.FlushAsync();
 
-                            await stream2.DisposeAsync();
+                            await stream.DisposeAsync();
                             await ms.DisposeAsync();
 
                             result = true;
