@@ -725,7 +725,9 @@ namespace StorySyncServer.Hubs
             await _dbContext.GameClientTokens.AddAsync(newEntity);
             await _dbContext.SaveChangesAsync();
 
-            await Clients.Groups(projectID.ToString()).GameClientTokenCreated(projectID, CreateDtoFromEntity(newEntity));
+            // Only admins may list tokens, so only their connections get the new one.
+            List<string> adminIds = await _dbContext.ProjectUsers.Where(x => x.ProjectId == projectID && x.Role >= ProjectRole.Admin).Select(x => x.UserId.ToString()).ToListAsync();
+            await Clients.Users(adminIds).GameClientTokenCreated(projectID, CreateDtoFromEntity(newEntity));
         }
 
         public async Task CreateRelease(int projectID, CreateReleaseRequestDto request)

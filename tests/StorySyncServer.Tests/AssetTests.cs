@@ -100,7 +100,8 @@ namespace StorySyncServer.Tests
         public async Task AdminsCreateListAndRemoveGameClientTokens()
         {
             var (owner, viewer, projectId) = await Project("tokens");
-            var created = ServerFixture.Next(viewer, "GameClientTokenCreated", typeof(int), typeof(GameClientTokenDto));
+            var created = ServerFixture.Next(owner, "GameClientTokenCreated", typeof(int), typeof(GameClientTokenDto));
+            var viewerSees = ServerFixture.Next(viewer, "GameClientTokenCreated", typeof(int), typeof(GameClientTokenDto));
             await owner.InvokeAsync("CreateGameClientToken", projectId, new GameClientTokenCreationRequestDto { Label = "tester", ExpiresIn = TimeSpan.FromDays(1) });
             var token = (GameClientTokenDto)(await created)[1]!;
             Assert.Equal(256, token.Token.Length);
@@ -115,6 +116,7 @@ namespace StorySyncServer.Tests
             var removed = ServerFixture.Next(viewer, "GameClientTokenRemoved", typeof(int), typeof(string));
             await owner.InvokeAsync("RemoveGameClientToken", projectId, token.Token);
             Assert.Equal(token.Token, (await removed)[1]);
+            Assert.False(viewerSees.IsCompleted);
             Assert.Empty(await owner.InvokeAsync<List<GameClientTokenDto>>("GetGameClientTokens", projectId));
         }
 
