@@ -602,7 +602,8 @@ namespace StorySyncServer.Hubs
 
             if (newRole == userToModify.Role) return;
 
-            if (myrole == ProjectRole.Admin && newRole > ProjectRole.Admin)
+            // An admin may not assign a role above Admin, nor change the owner's or another admin's role.
+            if (myrole == ProjectRole.Admin && (newRole > ProjectRole.Admin || (userToModify.Role >= ProjectRole.Admin && userID != base.GetUserID())))
                 throw new HubException("You do not have permission to assign this role.");
 
             userToModify.Role = newRole;

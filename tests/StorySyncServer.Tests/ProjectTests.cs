@@ -122,7 +122,7 @@ namespace StorySyncServer.Tests
         [Fact]
         public async Task AdminsCannotApproveOrAssignAdminRoles()
         {
-            var (_, owner) = await server.User("owner");
+            var (ownerId, owner) = await server.User("owner");
             var project = await ServerFixture.CreateProject(owner, "roles");
             var (_, admin) = await server.Member(owner, project.ProjectId, ProjectRole.Admin);
             var (editorId, editor) = await server.Member(owner, project.ProjectId, ProjectRole.Editor);
@@ -133,6 +133,7 @@ namespace StorySyncServer.Tests
             await Assert.ThrowsAsync<HubException>(() => admin.InvokeAsync("RejectJoinRequest", request.RequestID, "no"));
 
             await Refused(admin.InvokeAsync("UpdateMemberRole", project.ProjectId, editorId, ProjectRole.Owner), "permission");
+            await Refused(admin.InvokeAsync("UpdateMemberRole", project.ProjectId, ownerId, ProjectRole.Viewer), "permission");
             await Refused(editor.InvokeAsync("UpdateMemberRole", project.ProjectId, editorId, ProjectRole.Admin), "permission");
             await admin.InvokeAsync("UpdateMemberRole", project.ProjectId, editorId, ProjectRole.Admin);
             Assert.Equal(ProjectRole.Admin, (await owner.InvokeAsync<ProjectUserDto>("GetProjectUserDto", project.ProjectId, editorId)).role);
