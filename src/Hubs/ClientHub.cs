@@ -73,6 +73,8 @@ namespace StorySyncServer.Hubs
 
             if (userRole == ProjectRole.Admin && entity.RequestedRole >= ProjectRole.Admin)
                 throw new UnauthorizedAccessException("You do not have the required permission to assign this role.");
+            if (entity.Status != ProjectMembershipRequestStatus.Pending)
+                throw new HubException("The requested membership request is no longer pending.");
 
             ProjectUserEntity ProjectUserToAdd = new ProjectUserEntity
             {
