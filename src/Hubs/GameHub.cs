@@ -51,10 +51,12 @@ namespace StorySyncServer.Hubs
 		public override Task OnDisconnectedAsync(Exception exception)
 		{
 			// Removes only this connection id, leaving the player's other mapped connections in
-			// place.
+			// place; the player stays online while any of them is open.
 			if(_gameClientManager.ClientExists(GetGUID()))
+			{
 				_gameClientManager.HubConnections.Remove(GetGUID(), Context.ConnectionId);
-			_gameClientManager.GetClient(GetGUID()).IsOnline = false;
+				_gameClientManager.GetClient(GetGUID()).IsOnline = GameHubConnectionMap.GetConnections(GetGUID()).Any();
+			}
 
 			return base.OnDisconnectedAsync(exception);
 		}

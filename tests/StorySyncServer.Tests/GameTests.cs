@@ -26,7 +26,7 @@ namespace StorySyncServer.Tests
         }
 
         [Fact]
-        public async Task GameClientSignsInValidatesAndIsOnlineWhileConnected()
+        public async Task GameClientSignsInValidatesAndIsOnlineWhileAnyConnectionIsOpen()
         {
             var response = await SignIn(await ProjectGameClientToken());
             response.EnsureSuccessStatusCode();
@@ -38,8 +38,11 @@ namespace StorySyncServer.Tests
             string guid = new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.First(c => c.Type == System.Security.Claims.ClaimTypes.NameIdentifier).Value;
             var clients = server.Get<GameClientManager>();
             var hub = await server.Connect("/hubs/game", token);
-            Assert.True(await ServerFixture.Eventually(() => clients.GetClient(guid).IsOnline));
-            Assert.Single(clients.HubConnections.GetConnections(guid));
+            var other = await server.Connect("/hubs/game", token);
+            Assert.True(await ServerFixture.Eventually(() => clients.HubConnections.GetConnections(guid).Count() == 2));
+            await other.DisposeAsync();
+            Assert.True(await ServerFixture.Eventually(() => clients.HubConnections.GetConnections(guid).Count() == 1));
+            Assert.True(clients.GetClient(guid).IsOnline);
 
             await hub.DisposeAsync();
             Assert.True(await ServerFixture.Eventually(() => !clients.GetClient(guid).IsOnline));
