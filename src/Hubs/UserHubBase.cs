@@ -106,10 +106,11 @@ namespace StorySyncServer.Hubs
         protected async Task JoinUserToProjectGroup(int UserId, int projectID)
         {
             bool callerExists = _dbContext.ProjectUsers.Any(pu => pu.ProjectId == projectID && pu.UserId == UserId);
-            // Only the first mapped connection of the target user is added to the group. Any other
-            // open connections of that user join only on their next connect.
-            if (callerExists && _connectionMapper.MainDictionary.ContainsKey(UserId))
-                await Groups.AddToGroupAsync(_connectionMapper.GetConnections(UserId).First(), projectID.ToString());
+            // Every mapped connection of the target user joins the group. A member with none open
+            // joins on their next connect.
+            if (callerExists)
+                foreach (string connectionId in _connectionMapper.GetConnections(UserId))
+                    await Groups.AddToGroupAsync(connectionId, projectID.ToString());
             else
             {
                 throw new HubException("You do not have permission to perform this action.");
