@@ -48,11 +48,6 @@ namespace StorySyncServer.Controllers
             // unsaved in the database.
             string uuid = user.AvatarUri;
 
-            // The existing stored file is removed before the new upload is validated, so a
-            // rejected image leaves the user with no stored picture.
-            if(await _storage.CheckExistsAsync(uuid))
-                await _storage.Delete(user.AvatarUri);
-
             // The body goes into a temporary file first; the stored file is replaced only on
             // commit.
             var writeStream = await _storage.OpenTemporaryWrite(uuid);
@@ -70,6 +65,10 @@ namespace StorySyncServer.Controllers
                 // only when a picture was stored.
                 if (optRes)
                 {
+                    // The existing stored file is removed only once the new upload is valid, so a
+                    // rejected image leaves the old picture in place.
+                    if(await _storage.CheckExistsAsync(uuid))
+                        await _storage.Delete(user.AvatarUri);
                     await _storage.CommitTemporaryWrite(uuid);
                     await _dbContext.SaveChangesAsync();
                     return Ok();

@@ -39,11 +39,13 @@ namespace StorySyncServer.Tests
         }
 
         [Fact]
-        public async Task ANonImageOrAnUnknownUserIsRefused()
+        public async Task ANonImageIsRefusedAndKeepsThePictureAndAnUnknownUserIsRefused()
         {
-            var (_, token) = server.SignIn("avatar");
+            var (id, token) = server.SignIn("avatar");
+            (await Upload(server.Http(token), ServerFixture.Png(20, 20))).EnsureSuccessStatusCode();
             var notImage = await Upload(server.Http(token), "not an image"u8.ToArray());
             Assert.Contains("Invalid image file.", await notImage.Content.ReadAsStringAsync());
+            Assert.Equal(20, (await StoredAvatar(id)).Image.Width);
 
             var unknown = server.Http(server.Get<TokenIssuer>().Issue("987654"));
             Assert.Equal(HttpStatusCode.NotFound, (await Upload(unknown, ServerFixture.Png(20, 20))).StatusCode);
