@@ -192,12 +192,20 @@ namespace StorySyncServer.Managers.Storage
 
             // Concurrent requests for the same path wait here, so only the first one generates the
             // file and the rest find it on disk.
-            var semaphore = _perAssetThumbnailLocks.GetOrAdd(ImgPath, _ => new SemaphoreSlim(1, 1));
+            // Taking the lock and joining its queue happen under the same lock as the release
+            // below, so a lock is never removed or disposed while a caller holds or awaits it.
+            SemaphoreSlim semaphore;
+            Task semaphoreWait;
+            lock (_perAssetThumbnailLocks)
+            {
+                semaphore = _perAssetThumbnailLocks.GetOrAdd(ImgPath, _ => new SemaphoreSlim(1, 1));
+                semaphoreWait = semaphore.WaitAsync();
+            }
             bool generationSlotTaken = false;
 
             try
             {
-                await semaphore.WaitAsync();
+                await semaphoreWait;
 
                 if (File.Exists(ImgPath))
                 {
@@ -251,14 +259,17 @@ namespace StorySyncServer.Managers.Storage
             finally
             {
                 if (generationSlotTaken) ConcurrentThumbnailGenerationSemaphoreSlim.Release();
-                semaphore.Release();
-
-                // A count of 1 means no other caller holds or is waiting on this lock, so the
-                // entry is removed to stop the dictionary growing with every path requested.
-                if (semaphore.CurrentCount == 1)
+                lock (_perAssetThumbnailLocks)
                 {
-                    _perAssetThumbnailLocks.TryRemove(ImgPath, out _);
-                    semaphore.Dispose();
+                    semaphore.Release();
+
+                    // A count of 1 means no other caller holds or is waiting on this lock, so the
+                    // entry is removed to stop the dictionary growing with every path requested.
+                    if (semaphore.CurrentCount == 1)
+                    {
+                        _perAssetThumbnailLocks.TryRemove(ImgPath, out _);
+                        semaphore.Dispose();
+                    }
                 }
             }
         }
@@ -271,12 +282,20 @@ namespace StorySyncServer.Managers.Storage
             // the cache file.
             bool isRegular = IsRegularThumbnailSize(requestSize, 1024);
 
-            var semaphore = _perAssetThumbnailLocks.GetOrAdd(thumbPath, _ => new SemaphoreSlim(1,1));
+            // Taking the lock and joining its queue happen under the same lock as the release
+            // below, so a lock is never removed or disposed while a caller holds or awaits it.
+            SemaphoreSlim semaphore;
+            Task semaphoreWait;
+            lock (_perAssetThumbnailLocks)
+            {
+                semaphore = _perAssetThumbnailLocks.GetOrAdd(thumbPath, _ => new SemaphoreSlim(1,1));
+                semaphoreWait = semaphore.WaitAsync();
+            }
             bool generationSlotTaken = false;
 
             try
             {
-                await semaphore.WaitAsync();
+                await semaphoreWait;
 
                 if (File.Exists(thumbPath))
                 {
@@ -342,12 +361,15 @@ namespace StorySyncServer.Managers.Storage
             finally
             {
                 if (generationSlotTaken) ConcurrentThumbnailGenerationSemaphoreSlim.Release();
-                semaphore.Release();
-
-                if (semaphore.CurrentCount == 1)
+                lock (_perAssetThumbnailLocks)
                 {
-                    _perAssetThumbnailLocks.TryRemove(thumbPath, out _);
-                    semaphore.Dispose();
+                    semaphore.Release();
+
+                    if (semaphore.CurrentCount == 1)
+                    {
+                        _perAssetThumbnailLocks.TryRemove(thumbPath, out _);
+                        semaphore.Dispose();
+                    }
                 }
             }
         }
