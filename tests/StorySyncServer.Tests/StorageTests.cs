@@ -57,6 +57,8 @@ namespace StorySyncServer.Tests
             await File.WriteAllTextAsync(outside, "imported");
             Assert.True(await Storage.ImportExistingFile(outside, uuid));
             Assert.Equal("imported"u8.ToArray(), await Bytes(await Storage.AsStreamForRead(uuid)));
+            Assert.True(File.Exists(outside));
+            Assert.True(await Storage.ImportExistingFile(outside, uuid, deleteSource: true));
             Assert.False(await Storage.ImportExistingFile(outside, uuid));
         }
 

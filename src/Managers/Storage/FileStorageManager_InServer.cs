@@ -156,8 +156,9 @@ namespace StorySyncServer.Managers.Storage
 
             try
             {
-                // Try moving first so we don't copy big files.
-                File.Move(absolutePath, dest, overwrite: true);
+                // Try moving first so we don't copy big files; a source that is kept is copied.
+                if (deleteSource) File.Move(absolutePath, dest, overwrite: true);
+                else File.Copy(absolutePath, dest, overwrite: true);
                 return true;
             }
             catch (IOException)
@@ -169,8 +170,7 @@ namespace StorySyncServer.Managers.Storage
                 await using var dst = File.Open(dest, FileMode.Create, FileAccess.Write, FileShare.None);
                 await src.CopyToAsync(dst);
 
-                // Only the copy path deletes the source on request. A successful Move has already
-                // removed it whatever deleteSource is.
+                // The source is deleted only on request, as a successful Move would have done.
                 if (deleteSource)
                 {
                     try { File.Delete(absolutePath); }
